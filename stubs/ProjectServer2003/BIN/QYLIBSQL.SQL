@@ -1,0 +1,3 @@
+50700 SELECT ProjectUniqueID,ResourceUniqueID,AssignmentTimeStart,AssignmentTimeFinish,AssignmentTimeWork FROM AssignmentTimephasedByDay
+50800 SELECT ProjectUniqueID,TaskUniqueID,TaskTimeStart,TaskTimeFinish,TaskTimeCost,TaskTimeWork FROM TaskTimephasedByDay
+50900 SELECT ProjectUniqueID,ProjectName FROM ProjectSummary

@@ -1,0 +1,3 @@
+1000 SELECT ProjectUniqueID, ProjectName FROM MSP_VIEW_PROJECTS
+1100 SELECT ResourceUniqueID, ResourceName FROM MSP_VIEW_RESOURCES
+1200 SELECT ProjectUniqueID, TaskUniqueID, TaskName FROM MSP_VIEW_PROJ_TASKS_STD WHERE ProjectUniqueID = ^0

@@ -1,0 +1,1 @@
+<html><head><title>Project Server Administration</title></head><body><h3>Administration</h3></body></html>
