@@ -178,7 +178,7 @@ namespace ZALVIVIA.Installer.TD
 			try
 			{
 				GetSQLScripts(PSViewsSource);
-				ShowSQLInstallerForm(frmSQL.fMode.INSTALL);
+				ShowSQLInstallerForm(frmSQL.fMode.fmInstall);
 			}
 			catch(Exception ex)
 			{
@@ -294,7 +294,7 @@ namespace ZALVIVIA.Installer.TD
 			try
 			{
 				GetSQLScripts(PSViewsSource);
-				ShowSQLInstallerForm(frmSQL.fMode.UNINSTALL);
+				ShowSQLInstallerForm(frmSQL.fMode.fmUninstall);
 			}
 			catch(Exception ex)
 			{
@@ -315,7 +315,7 @@ namespace ZALVIVIA.Installer.TD
 			string sCurDir = System.Reflection.Assembly.GetExecutingAssembly().Location;
 			// Changes the process-wide current directory, which the regsvr32 calls rely on to find
 			// the dll.
-			Environment.CurrentDirectory = sCurDir.Substring(0,sCurDir.LastIndexOf('\\'));
+			Environment.CurrentDirectory = sCurDir.Substring(0,sCurDir.LastIndexOf(Path.DirectorySeparatorChar));
 			DirectoryInfo di = Directory.GetParent(Environment.CurrentDirectory);
 			DirectoryInfo[] sda = di.GetDirectories();
 
@@ -394,10 +394,10 @@ namespace ZALVIVIA.Installer.TD
 				case DialogResult.OK:
 					break;
 				case DialogResult.Cancel:
-					sEx = (fmMode == frmSQL.fMode.INSTALL)?BA_EX_INSTALL_CANCELLED:BA_EX_UNINSTALL_CANCELLED;
+					sEx = (fmMode == frmSQL.fMode.fmInstall)?BA_EX_INSTALL_CANCELLED:BA_EX_UNINSTALL_CANCELLED;
 					throw new Exception(sEx);
 				default:
-					sEx = (fmMode == frmSQL.fMode.INSTALL)?BA_EX_INSTALL:BA_EX_UNINSTALL;
+					sEx = (fmMode == frmSQL.fMode.fmInstall)?BA_EX_INSTALL:BA_EX_UNINSTALL;
 					sEx += "[Unknown]";
 					throw new Exception(sEx);
 			}

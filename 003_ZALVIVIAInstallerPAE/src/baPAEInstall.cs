@@ -553,7 +553,7 @@ namespace ZALVIVIA.Installer.PAE
 				// Database scripts run only after all file changes succeed. Cancelling the dialog
 				// therefore leaves the file changes in place.
 				GetSQLScripts(diSourceRootDir);
-				ShowSQLInstallerForm(frmSQL.fMode.install);
+				ShowSQLInstallerForm(frmSQL.fMode.fmInstall);
 				MessageBox.Show(BA_LICENSE_REQUEST, BA_PRODUCT_NAME);
 			}
 			catch (Exception ex)
@@ -737,7 +737,7 @@ namespace ZALVIVIA.Installer.PAE
 			try
 			{
 				GetSQLScripts(diSourceRootDir);
-				ShowSQLInstallerForm(frmSQL.fMode.uninstall);
+				ShowSQLInstallerForm(frmSQL.fMode.fmUninstall);
 			}
 			catch (Exception ex)
 			{
@@ -763,7 +763,7 @@ namespace ZALVIVIA.Installer.PAE
 			string sSource	= Assembly.GetExecutingAssembly().Location;
 			// The assembly's own directory becomes the process current directory as a side effect.
 			// Later relative regsvr32 calls depend on it.
-			sSource	=	sSource.Substring(0,sSource.LastIndexOf('\\'));
+			sSource	=	sSource.Substring(0,sSource.LastIndexOf(Path.DirectorySeparatorChar));
 			//	***********************************************
 			//	Install directory
 			System.Environment.CurrentDirectory	= sSource;
@@ -891,13 +891,13 @@ namespace ZALVIVIA.Installer.PAE
 					break;
 				//	***********************************************
 				case DialogResult.Cancel:
-					sMessage = fmMode == frmSQL.fMode.install ?
+					sMessage = fmMode == frmSQL.fMode.fmInstall ?
 						BA_EX_INSTALL_CANCELLED
 						: BA_EX_UNINSTALL_CANCELLED;
 					throw new Exception(sMessage);
 				//	***********************************************
 				default:
-					sMessage = fmMode == frmSQL.fMode.install ?
+					sMessage = fmMode == frmSQL.fMode.fmInstall ?
 						BA_EX_INSTALL
 						: BA_EX_UNINSTALL;
 					sMessage	+= "[Unknown]";

@@ -1,0 +1,7 @@
+IF OBJECT_ID('dbo.BA_TD_TASKDETAILS') IS NULL
+CREATE TABLE dbo.BA_TD_TASKDETAILS (
+	TaskUniqueID	int				NOT NULL,
+	ProjectUniqueID	int				NOT NULL,
+	Details			nvarchar(2000)	NULL,
+	CONSTRAINT PK_BA_TD_TASKDETAILS PRIMARY KEY (ProjectUniqueID, TaskUniqueID)
+)
