@@ -16,20 +16,21 @@ namespace ZALVIVIA.Tests
 {
 	/// <summary>
 	/// Answers the modal dialogs of the code under test from a Windows Forms timer: each tick hands
-	/// the form on top to the next step, which returns false while that form is not its own. After
-	/// 30 seconds the form on top is closed, so a step that never matches fails the test, not the run.
+	/// the form on top to the next step, which gives the action to post to it, or null while that
+	/// form is not its own (posted, so that a dialog the action opens still gets ticks). After 30
+	/// seconds the form on top is closed, so a step that never matches fails the test, not the run.
 	/// </summary>
 	public sealed class Ui : IDisposable
 	{
 		public static readonly List<string>			lsMessages	= new List<string>();
 		private readonly System.Windows.Forms.Timer	tmTick		= new System.Windows.Forms.Timer();
-		private readonly Queue<Func<Form, bool>>	qSteps;
+		private readonly Queue<Func<Form, Action>>	qSteps;
 		private readonly DateTime					dtDeadline	= DateTime.Now.AddSeconds(30);
 
-		public Ui(params Func<Form, bool>[] steps)
+		public Ui(params Func<Form, Action>[] steps)
 		{
 			lsMessages.Clear();
-			qSteps				= new Queue<Func<Form, bool>>(steps);
+			qSteps				= new Queue<Func<Form, Action>>(steps);
 			tmTick.Interval		= 100;
 			tmTick.Tick			+= OnTick;
 			tmTick.Start();
@@ -44,21 +45,23 @@ namespace ZALVIVIA.Tests
 		{
 			if (Application.OpenForms.Count == 0)
 				return;
-			Form f = Application.OpenForms[Application.OpenForms.Count - 1];
+			Form f		= Application.OpenForms[Application.OpenForms.Count - 1];
+			Action a;
 			if (DateTime.Now > dtDeadline)
 				f.Close();
-			else if (qSteps.Count > 0 && qSteps.Peek()(f))
+			else if (qSteps.Count > 0 && (a = qSteps.Peek()(f)) != null)
+			{
 				qSteps.Dequeue();
+				f.BeginInvoke(a);
+			}
 		}
 
 		#region Steps
 		/// <summary>Answers a message box with its button of that text and keeps the box's text.</summary>
-		public static Func<Form, bool> Answer(string sButton)
+		public static Func<Form, Action> Answer(string sButton)
 		{
-			return f =>
+			return f => f.GetType().DeclaringType != typeof(MessageBox) ? null : (Action)(() =>
 			{
-				if (f.GetType().DeclaringType != typeof(MessageBox))
-					return false;
 				lsMessages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
 				foreach (Control c in f.Controls)
 					if (c.Text == sButton)
@@ -66,19 +69,12 @@ namespace ZALVIVIA.Tests
 						((Button)c).PerformClick();
 						break;
 					}
-				return true;
-			};
+			});
 		}
 
-		public static Func<Form, bool> Sql(Action<Form> aDo)
+		public static Func<Form, Action> Sql(Action<Form> aDo)
 		{
-			return f =>
-			{
-				if (!(f is frmSQL))
-					return false;
-				aDo(f);
-				return true;
-			};
+			return f => f is frmSQL ? () => aDo(f) : (Action)null;
 		}
 		#endregion
 

@@ -314,6 +314,7 @@ namespace ZALVIVIA.Installer.SQL
 			this.txtPass.Size = new System.Drawing.Size(200, 20);
 			this.txtPass.TabIndex = 11;
 			this.txtPass.Text = "";
+			this.txtPass.TextChanged += new System.EventHandler(this.txtPass_TextChanged);
 			// 
 			// lblStatus
 			// 
