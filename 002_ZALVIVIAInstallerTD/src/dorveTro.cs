@@ -157,10 +157,7 @@ namespace ZALVIVIA.Installer.TD
 				fiaSub = PSSource.GetFiles();
 				foreach( FileInfo fi in fiaSub )
 				{
-					// Names are upper-cased before comparison, but the constant is lower case, so
-					// this branch never matches and the tasks page is overwritten with no backup
-					// copy.
-					if (fi.Name.ToUpper() == BA_PRODUCT_ASP_TASKSPAGE)
+					if (fi.Name.ToUpper() == BA_PRODUCT_ASP_TASKSPAGE.ToUpper())
 					{
 						FileInfo fiTasksPage = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE)[0];
 						// CopyTo without overwrite throws if a backup already exists from an
@@ -247,16 +244,13 @@ namespace ZALVIVIA.Installer.TD
 						fiTmp = PSRoot.GetFiles(fi.Name)[0];
 						if (fiTmp != null)
 						{
-							// The same case mismatch as in install applies here, so the
-							// page-restore chain is not reached and the loop ends at the copy
-							// below.
-							if(fi.Name.ToUpper() == BA_PRODUCT_ASP_TASKSPAGE)
+							if(fi.Name.ToUpper() == BA_PRODUCT_ASP_TASKSPAGE.ToUpper())
 							{
 								FileInfo fiTasksPageOld = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_OLD)[0];
 								if (fiTasksPageOld != null)
 								{
-									fiTasksPageOld.CopyTo(PSRoot.FullName+"\\taskspage.asp");
-									fi.Delete();
+									fiTasksPageOld.CopyTo(PSRoot.FullName+"\\taskspage.asp", true);
+									fiTasksPageOld.Delete();
 									continue;
 								}
 								FileInfo fiTasksPageDef = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_DEF)[0];
@@ -275,10 +269,7 @@ namespace ZALVIVIA.Installer.TD
 									continue;
 								}
 							}
-							// This recopies the source file over the deployed one with overwrite,
-							// so removal leaves the add-on pages in place rather than deleting
-							// them.
-							fi.CopyTo(PSRoot.FullName+"\\"+fi.Name, true);
+							fiTmp.Delete();
 						}
 						else
 							fiTmp.Delete();
