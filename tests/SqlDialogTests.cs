@@ -15,15 +15,11 @@ namespace ZALVIVIA.Tests
 		private const string sInstallBatch		= "CREATE TABLE dbo.baTest (id int)";
 		private const string sUninstallBatch	= "DROP TABLE dbo.baTest";
 
-		/// <summary>Stores the rows as the registry value that frmSQL reads, and nothing else under SOFTWARE\BA.</summary>
 		private static void SetRows(params string[] saServers)
 		{
-			string sXml				= "";
-			foreach (string s in saServers)
-				sXml				+= "<InstalledCfgTable><srvName>" + s + "</srvName><dbName>ProjectServer</dbName><loginName>sa</loginName></InstalledCfgTable>";
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\BA", false);
 			if (saServers.Length > 0)
-				Registry.LocalMachine.CreateSubKey(BA_REG_PRODUCT).SetValue("InstalledCfg", "<InstalledCfg>" + sXml + "</InstalledCfg>");
+				ProjectServer.SetRows("baTest", saServers);
 		}
 
 		private static string GetRows()

@@ -185,5 +185,14 @@ namespace ZALVIVIA.Tests
 			Registry.LocalMachine.CreateSubKey(Common.BA_PS_REG_PATH).SetValue("Directory", Path.Combine(sRoot, BA_PS_VIEWS));
 			return sRoot;
 		}
+
+		/// <summary>Stores the rows as the registry value InstalledCfg that frmSQL reads for the product.</summary>
+		public static void SetRows(string sProductRegName, params string[] saServers)
+		{
+			string sXml			= "";
+			foreach (string s in saServers)
+				sXml			+= "<InstalledCfgTable><srvName>" + s + "</srvName><dbName>ProjectServer</dbName><loginName>sa</loginName></InstalledCfgTable>";
+			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BA\" + sProductRegName).SetValue("InstalledCfg", "<InstalledCfg>" + sXml + "</InstalledCfg>");
+		}
 	}
 }
