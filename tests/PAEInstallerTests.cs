@@ -51,11 +51,7 @@ namespace ZALVIVIA.Tests
 			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BA\PAExtender\ProductName");
 			using (SqlServer sql = new SqlServer())
 			{
-				Install(Ui.Sql(f =>
-				{
-					Ui.AddCfg(f, sql.sServer);
-					Ui.Click(f, "btnNext");
-				}));
+				Install(Ui.AddAndNext(sql.sServer));
 				Assert.True(sql.Printed("batch: " + File.ReadAllText(Path.Combine(sMedia, @"SQL/baPAE.sql"))));
 			}
 			Assert.Equal(new[] {baPAEInstall.BA_LICENSE_REQUEST}, Ui.lsMessages);
@@ -74,16 +70,8 @@ namespace ZALVIVIA.Tests
 		{
 			using (SqlServer sql = new SqlServer())
 			{
-				Install(Ui.Sql(f =>
-				{
-					Ui.AddCfg(f, sql.sServer);
-					Ui.Click(f, "btnNext");
-				}));
-				using (new Ui(Ui.Answer("OK"), Ui.Answer("No"), Ui.Sql(f =>
-				{
-					Ui.RemoveCfg(f, 0);
-					Ui.Click(f, "btnNext");
-				}), Ui.Answer("OK")))
+				Install(Ui.AddAndNext(sql.sServer));
+				using (new Ui(Ui.Answer("OK"), Ui.Answer("No"), Ui.RemoveAndNext(), Ui.Answer("OK")))
 					new baPAEInstall().Uninstall(new Hashtable());
 				Assert.True(sql.Printed("batch: " + File.ReadAllText(Path.Combine(sMedia, @"SQL/baPAE_u.sql"))));
 			}

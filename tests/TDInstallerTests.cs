@@ -33,11 +33,7 @@ namespace ZALVIVIA.Tests
 
 		private static void Install(SqlServer sql)
 		{
-			using (new Ui(Ui.Sql(f =>
-			{
-				Ui.AddCfg(f, sql.sServer);
-				Ui.Click(f, "btnNext");
-			})))
+			using (new Ui(Ui.AddAndNext(sql.sServer)))
 				new dorveTro().Install(new Hashtable());
 		}
 
@@ -62,11 +58,7 @@ namespace ZALVIVIA.Tests
 			using (SqlServer sql = new SqlServer())
 			{
 				Install(sql);
-				using (new Ui(Ui.Answer("No"), Ui.Sql(f =>
-				{
-					Ui.RemoveCfg(f, 0);
-					Ui.Click(f, "btnNext");
-				})))
+				using (new Ui(Ui.Answer("No"), Ui.RemoveAndNext()))
 					new dorveTro().Uninstall(new Hashtable());
 				Assert.Equal(new[] {dorveTro.BA_PRODUCT_IISRESET_CONFIRM}, Ui.lsMessages);
 				Assert.True(sql.Printed("batch: " + Media(@"SQL/drataTra_u.sql")));

@@ -118,6 +118,26 @@ namespace ZALVIVIA.Tests
 			Click(f, "btnRemoveCfg");
 			Click(f, "btnUninstall");
 		}
+
+		/// <summary>The SQL dialog's step of an install: adds the server's configuration, then Next.</summary>
+		public static Func<Form, Action> AddAndNext(string sSrv)
+		{
+			return Sql(f =>
+			{
+				AddCfg(f, sSrv);
+				Click(f, "btnNext");
+			});
+		}
+
+		/// <summary>The SQL dialog's step of an uninstall: removes the first configuration, then Next.</summary>
+		public static Func<Form, Action> RemoveAndNext()
+		{
+			return Sql(f =>
+			{
+				RemoveCfg(f, 0);
+				Click(f, "btnNext");
+			});
+		}
 		#endregion
 	}
 
