@@ -58,7 +58,7 @@ namespace ZALVIVIA.Tests
 			using (SqlServer sql = new SqlServer())
 			{
 				Install(sql);
-				using (new Ui(Ui.Answer("No"), Ui.RemoveAndNext()))
+				using (new Ui(Ui.Answer("Yes"), Ui.RemoveAndNext()))
 					new dorveTro().Uninstall(new Hashtable());
 				Assert.Equal(new[] {dorveTro.BA_PRODUCT_IISRESET_CONFIRM}, Ui.lsMessages);
 				Assert.True(sql.Printed("batch: " + Media(@"SQL/drataTra_u.sql")));
