@@ -46,6 +46,8 @@ namespace ZALVIVIA.Tests
 				Install(sql);
 				Assert.True(sql.Printed("batch: " + Media(@"SQL/drataTra.sql")));
 			}
+			using (new Ui(Ui.Sql(f => Ui.Click(f, "btnNext"))))
+				new dorveTro().Install(new Hashtable());
 			Assert.Equal(sOriginal, Read("taskspage.BA_TD_BKUP.asp"));
 			Assert.Equal(Media("PROJECTSERVER/IIS VIRTUAL ROOT/TASKS/taskspage.asp"), Read("taskspage.asp"));
 			Assert.Equal(Media("PROJECTSERVER/IIS VIRTUAL ROOT/TASKS/batdetails.asp"), Read("batdetails.asp"));
@@ -72,12 +74,16 @@ namespace ZALVIVIA.Tests
 		}
 
 		[Fact]
-		public void CancelAtIisresetStopsBeforeAnyPageIsTouched()
+		public void CancelAtIisresetRegistersAgainAndStopsBeforeAnyPageIsTouched()
 		{
 			using (SqlServer sql = new SqlServer())
 				Install(sql);
+			using (Regsvr32 reg = new Regsvr32())
 			using (new Ui(Ui.Answer("Cancel")))
+			{
 				Assert.Equal(dorveTro.BA_EX_UNINSTALL_CANCELLED, Assert.ThrowsAny<Exception>(() => new dorveTro().Uninstall(new Hashtable())).Message);
+				Assert.Equal(new[] {"drataTra.dll /u /s", "drataTra.dll /s"}, reg.Calls());
+			}
 			Assert.Equal(sOriginal, Read("taskspage.BA_TD_BKUP.asp"));
 			Assert.True(File.Exists(Path.Combine(sTasks, "batdetails.asp")));
 		}
@@ -90,12 +96,19 @@ namespace ZALVIVIA.Tests
 		}
 
 		[Fact]
-		public void NoProjectServerValueFailsBeforeAnyPageOrDialog()
+		public void NoProjectServerValueStopsInstallButUninstallStillRunsUninstallBatch()
 		{
 			Registry.LocalMachine.OpenSubKey(Common.BA_PS_REG_PATH, true).DeleteValue("Directory");
 			using (new Ui())
-				Assert.Throws<NullReferenceException>(() => new dorveTro().Install(new Hashtable()));
+				Assert.Equal(dorveTro.BA_EX_PS_NOT_FOUND, Assert.ThrowsAny<Exception>(() => new dorveTro().Install(new Hashtable())).Message);
 			Assert.False(File.Exists(Path.Combine(sTasks, "batdetails.asp")));
+			using (SqlServer sql = new SqlServer())
+			{
+				ProjectServer.SetRows(dorveTro.BA_PRODUCT_REG_NAME, sql.sServer);
+				using (new Ui(Ui.Answer("No"), Ui.RemoveAndNext()))
+					new dorveTro().Uninstall(new Hashtable());
+				Assert.True(sql.Printed("batch: " + Media(@"SQL/drataTra_u.sql")));
+			}
 		}
 	}
 }

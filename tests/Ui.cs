@@ -183,6 +183,33 @@ namespace ZALVIVIA.Tests
 		}
 	}
 
+	/// <summary>A regsvr32 first on PATH for one test, which keeps what it was asked, a line a call.</summary>
+	public sealed class Regsvr32 : IDisposable
+	{
+		private readonly string		sPath		= Environment.GetEnvironmentVariable("PATH");
+		private readonly string		sDir		= Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+		public Regsvr32()
+		{
+			string sFile		= Path.Combine(sDir, "regsvr32");
+			Directory.CreateDirectory(sDir);
+			File.WriteAllText(sFile, "#!/bin/sh\necho \"$*\" >> \"$0.log\"\n");
+			Process.Start("chmod", "+x " + sFile).WaitForExit();
+			Environment.SetEnvironmentVariable("PATH", sDir + Path.PathSeparator + sPath);
+		}
+
+		public string[] Calls()
+		{
+			string sLog			= Path.Combine(sDir, "regsvr32.log");
+			return File.Exists(sLog) ? File.ReadAllLines(sLog) : new string[0];
+		}
+
+		public void Dispose()
+		{
+			Environment.SetEnvironmentVariable("PATH", sPath);
+		}
+	}
+
 	public static class ProjectServer
 	{
 		public const string BA_PS_VIEWS		= "VIEWS/NOTIFICATION/QUEUE";

@@ -120,12 +120,17 @@ namespace ZALVIVIA.Installer.TD
 			try
 			{
 				// Registration runs from the current directory, which GetSourceRootDir sets to the
-				// assembly's folder. Any failure, including a missing regsvr32, is ignored.
+				// assembly's folder. A failure, including a missing regsvr32, stops the install.
 				Process p = Process.Start("regsvr32", "drataTra.dll /s");
 				p.WaitForExit();
+				if (p.ExitCode != 0)
+					throw new Exception("regsvr32 drataTra.dll returned " + p.ExitCode + ".");
 			}
-			catch
-			{ }
+			catch(Exception ex)
+			{
+				throw new Exception(BA_EX_INSTALL+
+					ex.GetBaseException().Message.ToString());
+			}
 
 
 			try
@@ -143,9 +148,14 @@ namespace ZALVIVIA.Installer.TD
 			//Registry entries
 			RegistryKey RK = Registry.LocalMachine.OpenSubKey(
 				"SOFTWARE\\Microsoft\\Office\\11.0\\MS Project\\Services\\Configuration\\Views Notification");
-			// Throws if Project Server is missing: RK is null or the value is null. The error is
-			// not wrapped in the install message, unlike the SQL step.
-			PSPathView = RK.GetValue("Directory").ToString();
+			// Without the key or its value Project Server is not there, and the install stops.
+			if (RK != null)
+			{
+				PSPathView = (string)RK.GetValue("Directory");
+				RK.Close();
+			}
+			if (PSPathView == null)
+				throw new Exception(BA_EX_PS_NOT_FOUND);
 			if (Directory.Exists(PSPathView))
 			{
 				// Climbs three levels from the views directory to the Project Server root; both
@@ -160,10 +170,9 @@ namespace ZALVIVIA.Installer.TD
 					if (fi.Name.ToUpper() == BA_PRODUCT_ASP_TASKSPAGE.ToUpper())
 					{
 						FileInfo fiTasksPage = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE)[0];
-						// CopyTo without overwrite throws if a backup already exists from an
-						// earlier install, and that exception is not caught here, so a repeated
-						// install stops before the SQL step.
-						fiTasksPage.CopyTo(PSRoot.FullName+"\\taskspage.BA_TD_BKUP.asp");
+						// A backup left by an earlier install holds the original page and is kept.
+						if (PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_OLD).Length == 0)
+							fiTasksPage.CopyTo(PSRoot.FullName+"\\taskspage.BA_TD_BKUP.asp");
 					}
 
 					fi.CopyTo(PSRoot.FullName+"\\"+fi.Name, true);
@@ -202,8 +211,8 @@ namespace ZALVIVIA.Installer.TD
 			catch
 			{ }
 
-			// Cancel aborts uninstall after the component is already unregistered; the
-			// registration is not restored.
+			// Cancel aborts uninstall after the component is already unregistered, so it is
+			// registered again.
 			switch (MessageBox.Show(null, BA_PRODUCT_IISRESET_CONFIRM, BA_PRODUCT_NAME, BA_PRODUCT_IISRESET_CONFIRM_BTN))
 			{
 				case DialogResult.Yes:
@@ -218,13 +227,24 @@ namespace ZALVIVIA.Installer.TD
 				case DialogResult.Cancel:
 					// Thrown before any files or SQL are touched, so pages and database stay
 					// installed.
+					try
+					{
+						Process.Start("regsvr32", "drataTra.dll /s").WaitForExit();
+					}
+					catch
+					{ }
 					throw new Exception(BA_EX_UNINSTALL_CANCELLED);
 			}
 
 			//Registry entries
 			RegistryKey RK = Registry.LocalMachine.OpenSubKey(
 				"SOFTWARE\\Microsoft\\Office\\11.0\\MS Project\\Services\\Configuration\\Views Notification");
-			PSPathView = RK.GetValue("Directory").ToString();
+			// Without Project Server no pages are left to restore, and the SQL step still runs.
+			if (RK != null)
+			{
+				PSPathView = (string)RK.GetValue("Directory");
+				RK.Close();
+			}
 			if (Directory.Exists(PSPathView))
 			{
 				PSRootAP = Directory.GetParent(PSPathView).Parent.Parent;
@@ -356,14 +376,15 @@ namespace ZALVIVIA.Installer.TD
 		
 			// get install batch
 			fiSqlBat = diChildDirSQL.GetFiles(BA_PRODUCT_SQL_INSTALL_SCRIPT_NAME)[0];
-			// The readers are never closed, so both script files stay open until the process ends.
 			srBatch = File.OpenText(fiSqlBat.FullName);
 			sInstallBatch = srBatch.ReadToEnd();
+			srBatch.Close();
 		
 			// get uninstall batch
 			fiSqlBat = diChildDirSQL.GetFiles(BA_PRODUCT_SQL_UNINSTALL_SCRIPT_NAME)[0];
 			srBatch = File.OpenText(fiSqlBat.FullName);
 			sUninstallBatch = srBatch.ReadToEnd();
+			srBatch.Close();
 		}
 		private static void ShowSQLInstallerForm(frmSQL.fMode fmMode)
 		{
