@@ -521,6 +521,7 @@ namespace ZALVIVIA.Installer.SQL
 				}
 				catch
 				{}
+				rBA.Close();
 			}
 		}
 
@@ -564,20 +565,23 @@ namespace ZALVIVIA.Installer.SQL
 			if (sqlConn.State		!= System.Data.ConnectionState.Closed) sqlConn.Close();
 			// An empty login selects Windows authentication. Checking the trusted-connection box
 			// clears the login, so this is how that choice takes effect.
+			// The builder quotes each typed value, so a ';' or '=' in it stays part of that value.
+			SqlConnectionStringBuilder csbConn;
 			if (txtLogin.Text.Length > 0)
 			{
-				sConn				= sCn;
-				sConn				= sConn.Replace(sLog, txtLogin.Text);
-				sConn				= sConn.Replace(sPass, txtPass.Text);
+				csbConn				= new SqlConnectionStringBuilder(sCn);
+				csbConn.UserID		= txtLogin.Text;
+				csbConn.Password	= txtPass.Text;
 			}
 			else
 			{
-				sConn				= sCn_NT;
+				csbConn				= new SqlConnectionStringBuilder(sCn_NT);
 			}
-			// Placeholders are filled by plain text replacement. For example, server "SRV1" and
-			// database "ProjectServer" give "Initial Catalog=ProjectServer;Data Source=SRV1;".
-			sConn					= sConn.Replace(sSrv, txtSrv.Text);
-			sConn					= sConn.Replace(sDB, txtDB.Text);
+			// For example, server "SRV1" and database "ProjectServer" give
+			// "Data Source=SRV1;Initial Catalog=ProjectServer;...".
+			csbConn.DataSource		= txtSrv.Text;
+			csbConn.InitialCatalog	= txtDB.Text;
+			sConn					= csbConn.ConnectionString;
 			
 			sqlConn.ConnectionString= sConn;
 			try 
@@ -699,6 +703,8 @@ namespace ZALVIVIA.Installer.SQL
 			if (rSubProd == null)
 				rSubProd	= rBA.CreateSubKey(sProductRegName);
 			rSubProd.SetValue(BA_REG_INSTALLED_CFG, xmlInstalledCfg.InnerXml );
+			rSubProd.Close();
+			rBA.Close();
 
 		}
 
