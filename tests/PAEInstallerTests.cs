@@ -131,12 +131,18 @@ namespace ZALVIVIA.Tests
 				Assert.Equal("Cannot determine MS Project Server 2003 folder.", Assert.ThrowsAny<Exception>(() => new baPAEInstall().Install(new Hashtable())).Message);
 		}
 
-		[Fact]
-		public void CancelAtFirstUninstallQuestionStopsUninstall()
+		[Theory]
+		[InlineData(new[] {"Cancel"}, new string[0])]
+		[InlineData(new[] {"OK", "Cancel"}, new[] {"baOlapXmlEditor.dll /u /s", "baOLAPBreakout.dll /u /s", "baOlapXmlEditor.dll /s", "baOLAPBreakout.dll /s"})]
+		public void CancelAtAnUninstallQuestionStopsUninstallWithDllsRegistered(string[] saAnswers, string[] saCalls)
 		{
-			using (new Ui(Ui.Answer("Cancel")))
+			using (Regsvr32 reg = new Regsvr32())
+			using (new Ui(Array.ConvertAll(saAnswers, Ui.Answer)))
+			{
 				Assert.Equal(baPAEInstall.BA_EX_UNINSTALL_CANCELLED, Assert.ThrowsAny<Exception>(() => new baPAEInstall().Uninstall(new Hashtable())).Message);
-			Assert.Single(Ui.lsMessages);
+				Assert.Equal(saCalls, reg.Calls());
+			}
+			Assert.Equal(saAnswers.Length, Ui.lsMessages.Count);
 		}
 	}
 }

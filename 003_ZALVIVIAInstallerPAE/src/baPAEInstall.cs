@@ -629,14 +629,29 @@ namespace ZALVIVIA.Installer.PAE
 				,BA_PRODUCT_IISRESET_CONFIRM_BTN))
 			{
 				case DialogResult.Yes:
-					// This runs only on Yes. No skips it, and Cancel aborts before any file is
-					// restored.
+					// This runs only on Yes. No skips it, and Cancel registers the dlls again and
+					// aborts before any file is restored.
 					proc = Process.Start("iisreset");
 					proc.WaitForExit();
 					break;
 				case DialogResult.No:
 					break;
 				case DialogResult.Cancel:
+					//	register again the dlls unregistered above
+					try
+					{
+						proc = Process.Start(
+							"regsvr32",
+							"baOlapXmlEditor.dll /s");
+						proc.WaitForExit();
+						proc = Process.Start(
+							"regsvr32",
+							"baOLAPBreakout.dll /s");
+						proc.WaitForExit();
+					}
+					catch
+					{
+					}
 					throw new Exception(BA_EX_UNINSTALL_CANCELLED);
 			}
 
@@ -699,12 +714,13 @@ namespace ZALVIVIA.Installer.PAE
 						//	delete backup
 						fiSELQYLIBSQL_BKUP.Delete();
 					}
-					catch
+					catch (IndexOutOfRangeException)
 					{
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
+					throw new Exception(BA_EX_UNINSTALL + ex.GetBaseException().Message.ToString());
 				}
 				//	***********************************************
 				diSourceTargetParentDir	=	diSourceTargetParentDir.GetDirectories(BA_IIS_ROOT_DIR)[0];
@@ -853,11 +869,13 @@ namespace ZALVIVIA.Installer.PAE
 			// each receive both texts.
 			sr				= File.OpenText(filei.FullName);
 			sInstallBatch	= sr.ReadToEnd();
+			sr.Close();
 			//	source uninstall SQL script
 			filei			= di.GetFiles(
 				BA_PRODUCT_SQL_UNINSTALL_SCRIPT_NAME)[0];
 			sr				= File.OpenText(filei.FullName);
 			sUninstallBatch	= sr.ReadToEnd();
+			sr.Close();
 		}
 
 
