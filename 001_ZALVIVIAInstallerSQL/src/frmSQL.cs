@@ -474,19 +474,19 @@ namespace ZALVIVIA.Installer.SQL
 			if (sInstallBatch == null || sUninstallBatch == null)
 				throw new System.Exception("SQL batches not found!");
 			
-			Get_InstalledGfg_RegInfo();
+			Get_InstalledCfg_RegInfo();
 			if (fmMode == fMode.fmInstall)
 			{
-				btnNext.Enabled = (lvInstalled.Items.Count > 0) ? true : false;
+				btnNext.Enabled = lvInstalled.Items.Count > 0;
 			}
 			else if (fmMode == fMode.fmUninstall)
 			{
-				btnNext.Enabled = (lvInstalled.Items.Count == 0) ? true : false;
+				btnNext.Enabled = lvInstalled.Items.Count == 0;
 			}
 
 		}
 		
-		private void Get_InstalledGfg_RegInfo()
+		private void Get_InstalledCfg_RegInfo()
 		{
 			RegistryKey rBA = null;
 			// The key path is built from sProductRegName, so setProductRegName must be called
@@ -592,7 +592,7 @@ namespace ZALVIVIA.Installer.SQL
 			}
 			catch (Exception excError)
 			{
-				lblStatus.Text		= "Cannot connect to [" + txtSrv.Text + "].[" + txtDB.Text + "]: " + excError.GetBaseException().Message.ToString();
+				lblStatus.Text		= "Cannot connect to [" + txtSrv.Text + "].[" + txtDB.Text + "]: " + excError.GetBaseException().Message;
 				this.Cursor			= Cursors.Default;
 				this.Refresh();
 				return;
@@ -663,7 +663,7 @@ namespace ZALVIVIA.Installer.SQL
 			}
 			catch (Exception excError)
 			{
-				lblStatus.Text		= "SQL script failed: " + excError.GetBaseException().Message.ToString();
+				lblStatus.Text		= "SQL script failed: " + excError.GetBaseException().Message;
 				lblStatus.Refresh();
 			}
 			finally
