@@ -111,7 +111,7 @@ namespace ZALVIVIA.Installer.TD
 			//Project Server entities
 			string PSPathView = null;
 			
-			DirectoryInfo PSViewsSource = GetSourceRootDir();
+			DirectoryInfo PSSourceRoot = GetSourceRootDir();
 			DirectoryInfo PSRootAP = null;
 			DirectoryInfo PSRoot = null;
 
@@ -129,7 +129,7 @@ namespace ZALVIVIA.Installer.TD
 			catch(Exception ex)
 			{
 				throw new Exception(BA_EX_INSTALL+
-					ex.GetBaseException().Message.ToString());
+					ex.GetBaseException().Message);
 			}
 
 
@@ -163,7 +163,7 @@ namespace ZALVIVIA.Installer.TD
 				PSRootAP = Directory.GetParent(PSPathView).Parent.Parent;
 				PSRoot = PSRootAP.GetDirectories("IIS VIRTUAL ROOT")[0];
 				PSRoot = PSRoot.GetDirectories("TASKS")[0];
-				DirectoryInfo PSSource = GetSourceChildDir(PSViewsSource, "TASKS");
+				DirectoryInfo PSSource = GetSourceChildDir(PSSourceRoot, "TASKS");
 				fiaSub = PSSource.GetFiles();
 				foreach( FileInfo fi in fiaSub )
 				{
@@ -172,7 +172,7 @@ namespace ZALVIVIA.Installer.TD
 						FileInfo fiTasksPage = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE)[0];
 						// A backup left by an earlier install holds the original page and is kept.
 						if (PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_OLD).Length == 0)
-							fiTasksPage.CopyTo(PSRoot.FullName+"\\taskspage.BA_TD_BKUP.asp");
+							fiTasksPage.CopyTo(PSRoot.FullName+"\\"+BA_PRODUCT_ASP_TASKSPAGE_OLD);
 					}
 
 					fi.CopyTo(PSRoot.FullName+"\\"+fi.Name, true);
@@ -183,20 +183,20 @@ namespace ZALVIVIA.Installer.TD
 			//Install SQL DataBase scripts
 			try
 			{
-				GetSQLScripts(PSViewsSource);
+				GetSQLScripts(PSSourceRoot);
 				ShowSQLInstallerForm(frmSQL.fMode.fmInstall);
 			}
 			catch(Exception ex)
 			{
 				throw new Exception(BA_EX_INSTALL+
-					ex.GetBaseException().Message.ToString()); 
+					ex.GetBaseException().Message); 
 			}
 		}
 		private static void DoUninstall()
 		{
 			string PSPathView = null;
 			
-			DirectoryInfo PSViewsSource = GetSourceRootDir();
+			DirectoryInfo PSSourceRoot = GetSourceRootDir();
 			
 			DirectoryInfo PSRootAP = null;
 			DirectoryInfo PSRoot = null;
@@ -250,7 +250,7 @@ namespace ZALVIVIA.Installer.TD
 				PSRootAP = Directory.GetParent(PSPathView).Parent.Parent;
 				PSRoot = PSRootAP.GetDirectories("IIS VIRTUAL ROOT")[0];
 				PSRoot = PSRoot.GetDirectories("TASKS")[0];
-				DirectoryInfo PSSource = Common.GetSourceChildDir(PSViewsSource, "TASKS");
+				DirectoryInfo PSSource = Common.GetSourceChildDir(PSSourceRoot, "TASKS");
 				fiaSub = PSSource.GetFiles();
 
 				FileInfo fiTmp = null;
@@ -269,14 +269,14 @@ namespace ZALVIVIA.Installer.TD
 								FileInfo fiTasksPageOld = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_OLD)[0];
 								if (fiTasksPageOld != null)
 								{
-									fiTasksPageOld.CopyTo(PSRoot.FullName+"\\taskspage.asp", true);
+									fiTasksPageOld.CopyTo(PSRoot.FullName+"\\"+BA_PRODUCT_ASP_TASKSPAGE, true);
 									fiTasksPageOld.Delete();
 									continue;
 								}
 								FileInfo fiTasksPageDef = PSRoot.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_DEF)[0];
 								if (fiTasksPageDef != null)
 								{	
-									fiTasksPageDef.CopyTo(PSRoot.FullName+"\\taskspage.asp");
+									fiTasksPageDef.CopyTo(PSRoot.FullName+"\\"+BA_PRODUCT_ASP_TASKSPAGE);
 									fi.Delete();
 									continue;
 								}
@@ -284,7 +284,7 @@ namespace ZALVIVIA.Installer.TD
 								FileInfo fiTasksPageCopyFromDef = PSSource.GetFiles(BA_PRODUCT_ASP_TASKSPAGE_DEF)[0];
 								if (fiTasksPageCopyFromDef != null)
 								{
-									fiTasksPageCopyFromDef.CopyTo(PSRoot.FullName+"\\taskspage.asp");
+									fiTasksPageCopyFromDef.CopyTo(PSRoot.FullName+"\\"+BA_PRODUCT_ASP_TASKSPAGE);
 									fi.Delete();
 									continue;
 								}
@@ -304,13 +304,13 @@ namespace ZALVIVIA.Installer.TD
 			//Uninstall SQL DataBase scripts
 			try
 			{
-				GetSQLScripts(PSViewsSource);
+				GetSQLScripts(PSSourceRoot);
 				ShowSQLInstallerForm(frmSQL.fMode.fmUninstall);
 			}
 			catch(Exception ex)
 			{
 				throw new Exception(BA_EX_UNINSTALL+
-					ex.GetBaseException().Message.ToString()); 
+					ex.GetBaseException().Message); 
 			}
 		}
 		#endregion
@@ -329,8 +329,6 @@ namespace ZALVIVIA.Installer.TD
 			Environment.CurrentDirectory = sCurDir.Substring(0,sCurDir.LastIndexOf(Path.DirectorySeparatorChar));
 			DirectoryInfo di = Directory.GetParent(Environment.CurrentDirectory);
 			DirectoryInfo[] sda = di.GetDirectories();
-
-			sda = di.GetDirectories();
 			// This finds the entry in the parent's listing that is the current directory itself,
 			// so the result equals the assembly folder, or null if the names differ.
 			foreach( DirectoryInfo sd in sda)
