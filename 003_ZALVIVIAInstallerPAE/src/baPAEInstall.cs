@@ -179,7 +179,7 @@ namespace ZALVIVIA.Installer.PAE
 			string					sProjectServerDir			= null;
 			DirectoryInfo			diSourceRootDir				= GetSourceRootDir();
 			DirectoryInfo			diTargetAdminDir			= null;
-			DirectoryInfo			diSourceBinDir				= null;
+			DirectoryInfo			diTargetBinDir				= null;
 			DirectoryInfo			diParentDir					= null;
 			FileInfo[]				fiArrayFiles				= null;
 			string					sCurrentDirectory			= null;
@@ -226,9 +226,9 @@ namespace ZALVIVIA.Installer.PAE
 				// OpenSubKey return null, and the resulting exception is swallowed.
 				RegistryKey regKey = Registry.LocalMachine;
 				regKey = regKey.OpenSubKey(@"SOFTWARE\BA\PAExtender\ProductName",true);
-				regKey.SetValue((1033).ToString()
+				regKey.SetValue("1033"
 					,"Portfolio Analyzer Extension");
-				regKey.SetValue((1049).ToString()
+				regKey.SetValue("1049"
 					,"Расширение анализатора портфеля");				
 			}
 			catch
@@ -248,14 +248,14 @@ namespace ZALVIVIA.Installer.PAE
 			{
 				//	ProjectServer 2003 ADMIN Dir
 				diParentDir				=	System.IO.Directory.GetParent(sProjectServerDir).Parent.Parent;
-				diSourceBinDir			=	diParentDir.GetDirectories(BA_IIS_BIN_DIR)[0];
+				diTargetBinDir			=	diParentDir.GetDirectories(BA_IIS_BIN_DIR)[0];
 				diParentDir				=	diParentDir.GetDirectories(BA_IIS_ROOT_DIR)[0];
 				diTargetAdminDir		=	diParentDir.GetDirectories(BA_PS_ADMIN_DIR)[0];
 				DirectoryInfo diSourceBinDirFrom	=	GetSourceRootChildDir(diSourceRootDir, BA_IIS_BIN_DIR);
 
 				sCurrentDirectory		= System.Environment.CurrentDirectory;
 				FileInfo fiProjOlapTo = diSourceBinDirFrom.GetFiles(BA_PRODUCT_PROJOLAP)[0];	//	File object from PAE installation
-				FileInfo fiProjOlapFrom = diSourceBinDir.GetFiles(BA_PRODUCT_PROJOLAP)[0];		//	File object from Project Server installation folder
+				FileInfo fiProjOlapFrom = diTargetBinDir.GetFiles(BA_PRODUCT_PROJOLAP)[0];		//	File object from Project Server installation folder
 				FileVersionInfo fromFVI = FileVersionInfo.GetVersionInfo(fiProjOlapFrom.FullName);	//	from version object
 				FileVersionInfo toFVI = FileVersionInfo.GetVersionInfo(fiProjOlapTo.FullName);	//	to version object
 				bool	bSetNewPATHProjOlap	=	false;								//	PATH hash update indicator
@@ -304,7 +304,7 @@ namespace ZALVIVIA.Installer.PAE
 				{
 					//	Localizer: copy file to BIN directory
 					fiProjOlapTo.CopyTo(
-						diSourceBinDir.FullName
+						diTargetBinDir.FullName
 						+ @"\"
 						+ fiProjOlapTo.Name
 						, true);
@@ -314,7 +314,7 @@ namespace ZALVIVIA.Installer.PAE
 						// regsvr32 gets only the file name, so it resolves it against the current
 						// directory. The finally block restores the directory even if the start
 						// fails.
-						Environment.CurrentDirectory	=	diSourceBinDir.FullName;
+						Environment.CurrentDirectory	=	diTargetBinDir.FullName;
 						proc = Process.Start(
 							"regsvr32",
 							fiProjOlapTo.Name
@@ -331,16 +331,16 @@ namespace ZALVIVIA.Installer.PAE
 				}
 
 				//	add custom fields SELECT to QYLIBSTD.SQL
-				FileInfo fiSELQYLIBSTD			= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD)[0];
+				FileInfo fiSELQYLIBSTD			= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD)[0];
 				// The backup is made only when none exists yet. Reinstalling therefore never
 				// overwrites the first saved copy of the file with an already modified one.
 				try
 				{
-					FileInfo fiSELQYLIBSTD_BKUP	= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD_OLD)[0];
+					FileInfo fiSELQYLIBSTD_BKUP	= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD_OLD)[0];
 				}
 				catch
 				{
-					fiSELQYLIBSTD.CopyTo(diSourceBinDir.FullName		//	Localizer: copy backup file
+					fiSELQYLIBSTD.CopyTo(diTargetBinDir.FullName		//	Localizer: copy backup file
 						+ @"\"
 						+ BA_PRODUCT_SQL_QYLIBSTD_OLD);
 				}
@@ -469,16 +469,16 @@ namespace ZALVIVIA.Installer.PAE
 				}
 
 				//	replace earned value SELECT in QYLIBSQL.SQL
-				fiSELQYLIBSTD	= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSQL)[0];
+				fiSELQYLIBSTD	= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSQL)[0];
 				// Same rule as the QYLIBSTD backup: the first saved copy is kept across repeated
 				// installs.
 				try
 				{
-					FileInfo fiSELQYLIBSQL_BKUP	= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSQL_OLD)[0];
+					FileInfo fiSELQYLIBSQL_BKUP	= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSQL_OLD)[0];
 				}
 				catch
 				{
-					fiSELQYLIBSTD.CopyTo(diSourceBinDir.FullName		//	Localizer: copy backup file
+					fiSELQYLIBSTD.CopyTo(diTargetBinDir.FullName		//	Localizer: copy backup file
 						+ @"\"
 						+ BA_PRODUCT_SQL_QYLIBSQL_OLD);
 				}
@@ -560,7 +560,7 @@ namespace ZALVIVIA.Installer.PAE
 			{
 				// Only the innermost exception's message is kept, prefixed with the install error
 				// text.
-				throw new Exception(BA_EX_INSTALL + ex.GetBaseException().Message.ToString());		
+				throw new Exception(BA_EX_INSTALL + ex.GetBaseException().Message);		
 			}
 
 		}
@@ -585,10 +585,10 @@ namespace ZALVIVIA.Installer.PAE
 
 			//	locals
 			string					sProjectServerDir		= null;
-			DirectoryInfo			diSourceBinDir			= null;
+			DirectoryInfo			diTargetBinDir			= null;
 			DirectoryInfo			diSourceRootDir			= GetSourceRootDir();
-			DirectoryInfo			diSourceTargetDir		= null;
-			DirectoryInfo			diSourceTargetParentDir	= null;
+			DirectoryInfo			diTargetAdminDir		= null;
+			DirectoryInfo			diTargetParentDir		= null;
 			FileInfo[]				fiArrayFiles			= null;
 
 			//	retrieve MS Project Server 2003 path
@@ -659,13 +659,13 @@ namespace ZALVIVIA.Installer.PAE
 			if (System.IO.Directory.Exists(sProjectServerDir))
 			{
 				//	ProjectServer 2003 ADMIN Dir
-				diSourceTargetParentDir	=	System.IO.Directory.GetParent(sProjectServerDir).Parent.Parent;
-				diSourceBinDir	=	diSourceTargetParentDir.GetDirectories(BA_IIS_BIN_DIR)[0];
+				diTargetParentDir	=	System.IO.Directory.GetParent(sProjectServerDir).Parent.Parent;
+				diTargetBinDir	=	diTargetParentDir.GetDirectories(BA_IIS_BIN_DIR)[0];
 				//		***********************************************
 				try
 				{
 					//	return source QYLIBSTD content
-					FileInfo fiSELQYLIBSTD	= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD)[0];
+					FileInfo fiSELQYLIBSTD	= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD)[0];
 					StreamReader op_sr_SELQYLIBSTD	=	fiSELQYLIBSTD.OpenText();
 					string sFileLine	= null;
 					string sReplacement	= null;
@@ -695,7 +695,7 @@ namespace ZALVIVIA.Installer.PAE
 					try
 					{
 						//	delete backup file
-						FileInfo fiSELQYLIBSTD_BKUP	= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD_OLD)[0];
+						FileInfo fiSELQYLIBSTD_BKUP	= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSTD_OLD)[0];
 						fiSELQYLIBSTD_BKUP.Delete();
 					}
 					catch
@@ -705,12 +705,12 @@ namespace ZALVIVIA.Installer.PAE
 					try
 					{
 						//	get backup handle
-						FileInfo fiSELQYLIBSQL_BKUP	= diSourceBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSQL_OLD)[0];
+						FileInfo fiSELQYLIBSQL_BKUP	= diTargetBinDir.GetFiles(BA_PRODUCT_SQL_QYLIBSQL_OLD)[0];
 						//	copy backup file
 						fiSELQYLIBSQL_BKUP.CopyTo(
-							diSourceBinDir.FullName		//	Localizer: copy backup file
+							diTargetBinDir.FullName		//	Localizer: copy backup file
 							+ @"\"
-							+ "QYLIBSQL.SQL", true);
+							+ BA_PRODUCT_SQL_QYLIBSQL, true);
 						//	delete backup
 						fiSELQYLIBSQL_BKUP.Delete();
 					}
@@ -720,11 +720,11 @@ namespace ZALVIVIA.Installer.PAE
 				}
 				catch (Exception ex)
 				{
-					throw new Exception(BA_EX_UNINSTALL + ex.GetBaseException().Message.ToString());
+					throw new Exception(BA_EX_UNINSTALL + ex.GetBaseException().Message);
 				}
 				//	***********************************************
-				diSourceTargetParentDir	=	diSourceTargetParentDir.GetDirectories(BA_IIS_ROOT_DIR)[0];
-				diSourceTargetDir		=	diSourceTargetParentDir.GetDirectories(BA_PS_ADMIN_DIR)[0];
+				diTargetParentDir	=	diTargetParentDir.GetDirectories(BA_IIS_ROOT_DIR)[0];
+				diTargetAdminDir		=	diTargetParentDir.GetDirectories(BA_PS_ADMIN_DIR)[0];
 				//	ASP-files from sources
 				DirectoryInfo diSourceAdminDir	=	GetSourceChildDir(diSourceRootDir, BA_PS_ADMIN_DIR);
 				//	***********************************************
@@ -739,7 +739,7 @@ namespace ZALVIVIA.Installer.PAE
 					{
 						// Only files with the same names as the bundled admin pages are deleted.
 						// GetFiles(...)[0] throws when a file is absent, and the catch skips it.
-						fiLocal			= diSourceTargetDir.GetFiles(fi.Name)[0];
+						fiLocal			= diTargetAdminDir.GetFiles(fi.Name)[0];
 						if (fiLocal != null)
 							fiLocal.Delete();
 					}
@@ -757,7 +757,7 @@ namespace ZALVIVIA.Installer.PAE
 			}
 			catch (Exception ex)
 			{
-				throw new Exception(BA_EX_UNINSTALL + ex.GetBaseException().Message.ToString());		
+				throw new Exception(BA_EX_UNINSTALL + ex.GetBaseException().Message);		
 			}
 			
 			//	successful deinstall
@@ -790,7 +790,6 @@ namespace ZALVIVIA.Installer.PAE
 				System.Environment.CurrentDirectory);
 			DirectoryInfo[] diSourceRootDirectories	= di.GetDirectories();
 			//	find source root directory
-			diSourceRootDirectories = di.GetDirectories();
 			// The assembly's directory is looked up among its parent's children to get a
 			// DirectoryInfo for it. Null is returned if no name matches case-insensitively.
 			foreach(DirectoryInfo diLocal in diSourceRootDirectories)
